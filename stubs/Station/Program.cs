@@ -32,7 +32,7 @@ await Task.Delay(Timeout.Infinite);
 void Serve(TcpClient client)
 {
     var local = (IPEndPoint)client.Client.LocalEndPoint!;
-    string station = local.Address.MapToIPv4() + "_" + local.Port;
+    string station = local.Address + "_" + local.Port;
     byte[] state = states.GetOrAdd(station, _ => new[] { NotRunning, NotRunning });
     using NetworkStream stream = client.GetStream();
     try
