@@ -68,7 +68,7 @@ int main(int argc, char **argv)
     size_t count = 0, capacity = 0;
     unsigned long base = 0, low = 0, high = 0;
     char line[1024];
-    int lineno = 0, done = 0, any = 0;
+    int lineno = 0, done = 0;
     while (!done && fgets(line, sizeof line, in))
     {
         lineno++;
@@ -106,6 +106,8 @@ int main(int argc, char **argv)
         switch (bytes[3])
         {
         case 0x00:
+            if (length == 0)
+                break;
             if (count == capacity)
             {
                 capacity = capacity ? capacity * 2 : 64;
@@ -114,14 +116,10 @@ int main(int argc, char **argv)
             records[count].address = base + offset;
             records[count].length = length;
             memcpy(records[count].data, bytes + 4, length);
-            if (length > 0)
-            {
-                if (!any || base + offset < low)
-                    low = base + offset;
-                if (!any || base + offset + length > high)
-                    high = base + offset + length;
-                any = 1;
-            }
+            if (count == 0 || base + offset < low)
+                low = base + offset;
+            if (count == 0 || base + offset + length > high)
+                high = base + offset + length;
             count++;
             break;
         case 0x01:
