@@ -282,9 +282,7 @@ namespace BLDCMaster
                 return;
             }
 
-            DataRow dr = modelTable.Rows[nRow];
-            dr.Delete();
-            dr.AcceptChanges();
+            modelTable.Rows.RemoveAt(nRow);
         }
 
         private void menuModify_Click(object sender, RoutedEventArgs e)
