@@ -190,6 +190,7 @@ namespace BLDCMaster
                 // is shown in the CRC box instead of a checksum.
                 process.StandardError.ReadToEnd();
                 results = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
                 if (process.ExitCode == 0)
                 {
