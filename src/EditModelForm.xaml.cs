@@ -124,9 +124,9 @@ namespace BLDCMaster
             {
                 return;
             }
+            // The grid may be sorted, so the selected row is found in the table by its item.
+            nRow = modelTable.Rows.IndexOf(((DataRowView)dgModels.SelectedItem).Row);
 
-            // Writes the grid's selected index straight into Rows, so the grid order must match
-            // the table's row order.
             modelTable.Rows[nRow]["Name"]    = txtModel.Text;
             modelTable.Rows[nRow]["Watt"]    = txtWatt.Text;
             modelTable.Rows[nRow]["Length"]  = txtLength.Text;
@@ -149,6 +149,7 @@ namespace BLDCMaster
             {
                 return;
             }
+            nRow = modelTable.Rows.IndexOf(((DataRowView)dgModels.SelectedItem).Row);
 
             DataRow dr = modelTable.Rows[nRow];
             // AcceptChanges right after Delete removes the row at once, so the grid and a later
@@ -160,6 +161,8 @@ namespace BLDCMaster
         private void BtnSelect_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.OpenFileDialog openDlg = new System.Windows.Forms.OpenFileDialog();
+            // Keeps the working directory, where the model list and the other files are saved.
+            openDlg.RestoreDirectory = true;
 
             System.Windows.Forms.DialogResult result = openDlg.ShowDialog();
             if (result == System.Windows.Forms.DialogResult.OK)
@@ -186,9 +189,10 @@ namespace BLDCMaster
 
             using (Process process = Process.Start(proc))
             {
-                // Error output is read and discarded; on a nonzero exit the standard output text
-                // is shown in the CRC box instead of a checksum.
-                process.StandardError.ReadToEnd();
+                // Error output is read and discarded in the background, so neither pipe fills up
+                // while the other is read; on a nonzero exit the standard output text is shown in
+                // the CRC box instead of a checksum.
+                process.BeginErrorReadLine();
                 results = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
 
@@ -227,6 +231,8 @@ namespace BLDCMaster
         private void BtnBinary_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.OpenFileDialog openDlg = new System.Windows.Forms.OpenFileDialog();
+            // Keeps the working directory, where the model list and the other files are saved.
+            openDlg.RestoreDirectory = true;
 
             System.Windows.Forms.DialogResult result = openDlg.ShowDialog();
             if (result == System.Windows.Forms.DialogResult.OK)
@@ -282,6 +288,7 @@ namespace BLDCMaster
             {
                 return;
             }
+            nRow = modelTable.Rows.IndexOf(((DataRowView)dgModels.SelectedItem).Row);
 
             modelTable.Rows.RemoveAt(nRow);
         }
@@ -294,6 +301,7 @@ namespace BLDCMaster
             {
                 return;
             }
+            nRow = modelTable.Rows.IndexOf(((DataRowView)dgModels.SelectedItem).Row);
 
             txtModel.Text   = modelTable.Rows[nRow]["Name"].ToString();
             txtWatt.Text    = modelTable.Rows[nRow]["Watt"].ToString();
@@ -319,6 +327,7 @@ namespace BLDCMaster
             {
                 return;
             }
+            nRow = modelTable.Rows.IndexOf(((DataRowView)dgModels.SelectedItem).Row);
 
             txtModel.Text   = modelTable.Rows[nRow]["Name"].ToString();
             txtWatt.Text    = modelTable.Rows[nRow]["Watt"].ToString();
