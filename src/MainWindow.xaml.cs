@@ -129,7 +129,9 @@ namespace BLDCMaster
 
         private void GetStatusProc()
         {
-            for (int i = 0; i < 6; i++)
+            // Without config.xml, or with fewer than six rows in it, only the stations it holds
+            // are asked, and the buttons are still turned back on.
+            for (int i = 0; stationTable != null && i < stationTable.Rows.Count && i < 6; i++)
             {
                 string ipAddr = stationTable.Rows[i]["IP"].ToString();
                 if (ipAddr=="")
@@ -235,7 +237,7 @@ namespace BLDCMaster
         private string GetStationName(string ip)
         {
             // the firmware station
-            if (!string.IsNullOrEmpty(FwStationIP) && ip.IndexOf(FwStationIP) >= 0)
+            if (!string.IsNullOrEmpty(FwStationIP) && ip == FwStationIP)
             {
                 return "FW";
             }
@@ -244,7 +246,7 @@ namespace BLDCMaster
             // holding at least six stations.
             for (int i = 0; i < 6; i++)
             {
-                if (stationTable.Rows[i]["IP"].ToString().IndexOf(ip) >= 0)
+                if (stationTable.Rows[i]["IP"].ToString() == ip)
                 {
                     return stationTable.Rows[i]["Name"].ToString();
                 }
@@ -609,7 +611,9 @@ namespace BLDCMaster
 
         public void SendFileThread()
         {
-            for (int i = 0; i < 6; i++)
+            // Without config.xml, or with fewer than six rows in it, only the stations it holds
+            // are sent to; the firmware station follows and the buttons are turned back on.
+            for (int i = 0; stationTable != null && i < stationTable.Rows.Count && i < 6; i++)
             {
                 string ipAddr = stationTable.Rows[i]["IP"].ToString();
                 string stationName = stationTable.Rows[i]["Name"].ToString();
@@ -659,7 +663,10 @@ namespace BLDCMaster
                         // An empty read ends this station's exchange and moves on to the next
                         // station.
                         if (iRead <= 0)
+                        {
+                            c.Close();
                             continue;
+                        }
 
                         // head check
                         byte[] rspData = { 0xB0, 0xFE, 0xAB, 0x02 };
@@ -1008,12 +1015,12 @@ namespace BLDCMaster
                 if (bufRes[4] == 0x01)
                 {
                     message_1 = "Restart failed.";
-                    stat_1 = 0xA1;
+                    stat_1 = 0xA2;
                 }
                 if (bufRes[4] == 0x02)
                 {
                     message_2 = "Restart failed.";
-                    stat_2 = 0xA1;
+                    stat_2 = 0xA2;
                 }
                 this.SetStationStatus(c.IP, stat_1, message_1, stat_2, message_2);
             }
@@ -1142,6 +1149,7 @@ namespace BLDCMaster
                 {
                     lblNotify.Content = "바이너리 파일을 찾을 수 없습니다. 파일 위치를 확인하세요.";
                 }));
+                c.Close();
                 return;
             }
             using (FileStream fs = File.OpenRead(this.BinaryFile))
