@@ -39,6 +39,7 @@ namespace BLDCMaster
             catch (Exception err)
             {
                 IsConnected = false;
+                client_sock.Close();
                 logger.Debug(addr + " " + err.Message);
             }
         }
