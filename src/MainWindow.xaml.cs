@@ -851,11 +851,11 @@ namespace BLDCMaster
             t.Start();
         }
 
-        private string GetStationAddress(string stationName)
+        private string FindStationName(string ip)
         {
             for(int i=0; i<6; i++)
             {
-                if(stationTable.Rows[i]["IP"].ToString().IndexOf(stationName)>=0)
+                if(stationTable.Rows[i]["IP"].ToString().IndexOf(ip)>=0)
                 {
                     return stationTable.Rows[i]["Name"].ToString();
                 }
