@@ -202,13 +202,13 @@ namespace BLDCMaster
 
                     // The .wni name carries no folder, so it is opened relative to the current
                     // directory, where the converter wrote it.
-                    FileStream fs2 = File.Open(wniFileName, FileMode.Open);
-                    BinaryReader br2 = new BinaryReader(fs2);
+                    FileStream fs = File.Open(wniFileName, FileMode.Open);
+                    BinaryReader br = new BinaryReader(fs);
 
                     // Skips the first 512 bytes and checksums only the rest; for example, a
                     // 4608-byte file gives a 4096-byte body.
-                    br2.BaseStream.Position = 512;
-                    byte[] body = br2.ReadBytes((int)(fs2.Length - 512));
+                    br.BaseStream.Position = 512;
+                    byte[] body = br.ReadBytes((int)(fs.Length - 512));
 
                     // 32-bit CRC with polynomial 0x4C11DB7, initial value and final XOR of all
                     // ones, with input and output reflected.
@@ -216,7 +216,7 @@ namespace BLDCMaster
                     // Formatted as eight uppercase hex digits with leading zeros.
                     String strCrc32 = crc.API_GetCRC(body).ToString("X8");
 
-                    fs2.Close();
+                    fs.Close();
 
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => { txtCRC.Text = strCrc32; }));
                 }

@@ -84,9 +84,9 @@ namespace BkLogger
             // within the same hour are kept.
             using (StreamWriter output = new StreamWriter(LogFile, true))
             {
-                string log2 = DateTime.Now.ToString() + " " + log;
-                output.WriteLine(log2);
-                Console.WriteLine(log2);
+                string line = DateTime.Now.ToString() + " " + log;
+                output.WriteLine(line);
+                Console.WriteLine(line);
             }
         }
 
