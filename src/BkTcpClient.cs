@@ -119,8 +119,8 @@ namespace BLDCMaster
             byte[] sendBuf = BitConverter.GetBytes(toSendLength);
             try
             {
-                int header_length = client_sock.Send(sendBuf, sendBuf.Length, SocketFlags.None);
-                int sendLength = client_sock.Send(buffer, toSendLength, SocketFlags.None);
+                client_sock.Send(sendBuf, sendBuf.Length, SocketFlags.None);
+                client_sock.Send(buffer, toSendLength, SocketFlags.None);
             }
             catch(Exception err)
             {

@@ -28,14 +28,12 @@ namespace BkLogger
 
             LogFile = strLogPath + "\\" + timeT + ".log";
 
-            FileInfo fileInfo = new FileInfo(LogFile);
             DirectoryInfo dir = new DirectoryInfo(strLogPath);
             // Only the folder is created here; the file itself is created by the first append in
             // Log.
             if (dir.Exists == false)
             {
                 dir.Create();
-                dir = new DirectoryInfo(strLogPath);
             }
 
             return true;
