@@ -69,7 +69,6 @@ namespace BLDCMaster
             {
                 DataSet ds = new DataSet();
                 ds.ReadXml(ConfigFile);
-                stationTable = new DataTable();
                 stationTable = ds.Tables[0];
                 for (int i = 0; i < stationTable.Rows.Count; i++)
                 {
@@ -159,12 +158,11 @@ namespace BLDCMaster
                 if (c != null && c.IsConnected)
                 {
                     // send packet
-                    byte[] bufLen = new byte[4];
                     // The status request is framed by hand: a 4-byte length from BitConverter, in
                     // machine byte order, then the 4-byte head. The length counts only the bytes
                     // after the prefix.
                     int nLen = 4;
-                    bufLen = BitConverter.GetBytes(nLen);
+                    byte[] bufLen = BitConverter.GetBytes(nLen);
                     c.Send(bufLen, 4);
 
                     byte[] buf = new byte[4] { 0xB0, 0xFE, 0x11, 0x01 };
@@ -516,9 +514,8 @@ namespace BLDCMaster
             loginForm.Owner = this;
             loginForm.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             loginForm.ShowDialog();
-            bool retVal = loginForm.bSuccess;
 
-            if (retVal)
+            if (loginForm.bSuccess)
             {
                 EditModelForm editForm = new EditModelForm(modelTable);
                 editForm.Owner = this;
@@ -542,9 +539,8 @@ namespace BLDCMaster
             loginForm.Owner = this;
             loginForm.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             loginForm.ShowDialog();
-            bool retVal = loginForm.bSuccess;
 
-            if (retVal)
+            if (loginForm.bSuccess)
             {
                 OptionForm optForm = new OptionForm();
                 optForm.Owner = this;
@@ -658,8 +654,7 @@ namespace BLDCMaster
                     if (IsValidPacketLength(packetLen, 4))
                     {
                         byte[] resPacket = new byte[packetLen];
-                        int iRead = 0;
-                        iRead = c.Receive(resPacket, packetLen);
+                        int iRead = c.Receive(resPacket, packetLen);
                         // An empty read ends this station's exchange and moves on to the next
                         // station.
                         if (iRead <= 0)
@@ -1084,7 +1079,6 @@ namespace BLDCMaster
             {
                 DataSet ds = new DataSet();
                 ds.ReadXml(ConfigFile);
-                stationTable = new DataTable();
                 stationTable = ds.Tables[0];
                 for (int i = 0; i < stationTable.Rows.Count; i++)
                 {
@@ -1159,7 +1153,7 @@ namespace BLDCMaster
 
                 // The value 54 is the same 4-byte head plus the 50-byte name field as in the
                 // station upload. For example, a 32768-byte binary gives 32822.
-                int totalPacketSize = (54) + fileSize;
+                int totalPacketSize = 54 + fileSize;
                 byte[] size = BitConverter.GetBytes(totalPacketSize);
                 c.Send(size, 4);
 
