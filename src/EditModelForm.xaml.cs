@@ -276,8 +276,6 @@ namespace BLDCMaster
 
         private void dgModels_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            DataGrid dg = (DataGrid)sender;
-            int nIndex = dg.SelectedIndex;
         }
 
         private void menuDelete_Click(object sender, RoutedEventArgs e)
