@@ -151,11 +151,9 @@ namespace BLDCMaster
             }
             nRow = modelTable.Rows.IndexOf(((DataRowView)dgModels.SelectedItem).Row);
 
-            DataRow dr = modelTable.Rows[nRow];
-            // AcceptChanges right after Delete removes the row at once, so the grid and a later
+            // RemoveAt takes the row out at once, whatever its state, so the grid and a later
             // WriteXml no longer include it.
-            dr.Delete();
-            dr.AcceptChanges();
+            modelTable.Rows.RemoveAt(nRow);
         }
 
         private void BtnSelect_Click(object sender, RoutedEventArgs e)
