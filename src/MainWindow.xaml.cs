@@ -694,10 +694,9 @@ namespace BLDCMaster
                             // send FileName
                             byte[] fileName = Encoding.ASCII.GetBytes(Path.GetFileName(this.TestFlowFile));
                             // The file name is sent in a fixed 50-byte field, padded with zero
-                            // bytes. A name longer than 50 ASCII bytes makes Array.Copy throw, and
-                            // the catch below logs it.
+                            // bytes. A name longer than 50 ASCII bytes is cut to the first 50.
                             byte[] fileNameBuffer = new byte[50];
-                            Array.Copy(fileName, fileNameBuffer, fileName.Length);
+                            Array.Copy(fileName, fileNameBuffer, Math.Min(fileName.Length, 50));
                             c.Send(fileNameBuffer, 50);
 
                             // upload a file
@@ -1164,7 +1163,7 @@ namespace BLDCMaster
                 // send FileName
                 byte[] fileName = Encoding.ASCII.GetBytes(Path.GetFileName(this.BinaryFile));
                 byte[] fileNameBuffer = new byte[50];
-                Array.Copy(fileName, fileNameBuffer, fileName.Length);
+                Array.Copy(fileName, fileNameBuffer, Math.Min(fileName.Length, 50));
                 c.Send(fileNameBuffer, 50);
 
                 // upload a file
