@@ -80,8 +80,7 @@ namespace BLDCMaster
         {
             try
             {
-                int recvCnt = client_sock.Receive(buffer, buffer.Length, SocketFlags.None);
-                return recvCnt;
+                return client_sock.Receive(buffer, buffer.Length, SocketFlags.None);
             }
             catch(Exception err)
             {

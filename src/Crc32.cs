@@ -18,8 +18,7 @@ namespace BLDCMaster
         /// </summary>
         public UInt32 API_GetCRC(byte[] data)
         {
-            UInt32 crcRet = getCRC(data, (UInt32)data.Length);
-            return crcRet;
+            return getCRC(data, (UInt32)data.Length);
         }
 
         public void API_SetParameter(Int32 nOrder, UInt32 nPolynom, Int32 nDirect, UInt32 nCrcinit, UInt32 nCrcxor, Int32 nRefin, Int32 nRefout)

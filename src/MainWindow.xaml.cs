@@ -678,7 +678,7 @@ namespace BLDCMaster
                         using (FileStream fs = File.OpenRead(this.TestFlowFile))
                         {
                             int fileSize = (int)fs.Length;
-                            int nRead = 1;
+                            int nRead;
 
                             // The length prefix covers the 4-byte head, the 50-byte name field and
                             // the file bytes. For example, a 1000-byte test-flow file gives 4 + 50
@@ -1148,7 +1148,7 @@ namespace BLDCMaster
             using (FileStream fs = File.OpenRead(this.BinaryFile))
             {
                 int fileSize = (int)fs.Length;
-                int nRead = 1;
+                int nRead;
 
                 // The value 54 is the same 4-byte head plus the 50-byte name field as in the
                 // station upload. For example, a 32768-byte binary gives 32822.
