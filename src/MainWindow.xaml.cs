@@ -561,7 +561,7 @@ namespace BLDCMaster
                 root.Add(child);
                 // All options are rewritten together under Root/Option, which is the path
                 // Window_Loaded reads back.
-                xdoc.Save("option.xml");
+                xdoc.Save(OptionFile);
             }
         }
 
