@@ -667,7 +667,7 @@ namespace BLDCMaster
                         byte[] rspData = { 0xB0, 0xFE, 0xAB, 0x02 };
                         byte[] head = new byte[4];
                         Array.Copy(resPacket, head, 4);
-                        // A mismatched reply head is only not logged. The test-flow file is still
+                        // A mismatched reply head is only left unlogged. The test-flow file is still
                         // sent afterwards.
                         if (rspData.SequenceEqual(head))
                         {
